@@ -108,14 +108,14 @@ class QuickConnect {
                 // contain a comma. Columns after the third are ignored.
                 string[] cols = line.Split(',');
                 if (cols.Length < 3) continue;
-                string name = cols[0].Trim(), alias_ = cols[1].Trim();
+                string name = cols[0].Trim(), shortName = cols[1].Trim();
                 // Spaces are removed from the ID, so "ID 1000 000" is stored as "ID1000000" (9
                 // characters) and then passes the length check.
                 string id = cols[2].Trim().Replace(" ", "");
                 // The header is recognized only by its first column text. Any row whose ID is
                 // shorter than 6 characters is dropped.
                 if (name == "酒店全称" || id.Length < 6) continue; // 跳过表头 / 无效 ID
-                Hotel h = new Hotel(); h.Name = name; h.Short = alias_; h.Id = id;
+                Hotel h = new Hotel(); h.Name = name; h.Short = shortName; h.Id = id;
                 s_all.Add(h);
             }
         } catch (Exception ex) {
