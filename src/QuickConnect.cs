@@ -132,8 +132,7 @@ class QuickConnect {
                 return Encoding.UTF8.GetString(data, 3, data.Length - 3);
             // This decoder throws on invalid bytes. That sends non-UTF-8 files, such as ones saved
             // in the local ANSI code page, to Encoding.Default below.
-            string t = new UTF8Encoding(false, true).GetString(data);
-            return t;
+            return new UTF8Encoding(false, true).GetString(data);
         } catch { return Encoding.Default.GetString(data); }
     }
 
