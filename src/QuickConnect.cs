@@ -156,10 +156,10 @@ class QuickConnect {
     static bool Match(Hotel h, string q) {
         // Matching is a case-insensitive substring test on name, short name and ID only. Pinyin
         // input matches only if it appears in one of these fields.
-        string Q = q.ToLower();
-        if (h.Name.ToLower().Contains(Q)) return true;
-        if (h.Short.ToLower().Contains(Q)) return true;
-        if (h.Id.ToLower().Contains(Q)) return true;
+        string lower = q.ToLower();
+        if (h.Name.ToLower().Contains(lower)) return true;
+        if (h.Short.ToLower().Contains(lower)) return true;
+        if (h.Id.ToLower().Contains(lower)) return true;
         return false;
     }
 
